@@ -52,7 +52,7 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
     protected Dictionary<int, float>                     _healedAtTimeList          = new Dictionary<int, float>();
     /// <summary>
     /// Ids already reported as near death. Each id is reported once until a heal lifts it above
-    /// DEATH_THRESHOLD or it leaves the battle.
+    /// DEATH_THRESHOLD, it dies or it leaves the battle.
     /// </summary>
     protected HashSet<int>                               _playersNearDeath          = new HashSet<int>();
     /// <summary>
@@ -266,7 +266,7 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
             date.MatchmakingTimer().ToString(),
             Wrappers.OWConstants.CLOSE_BRACKET);
 
-        _playersNearDeath.Remove(killerId);
+        _playersNearDeath.Remove(deadPlayerID);
     }
 
     void OnGameEnded(bool won)
@@ -307,6 +307,7 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
     /// </summary>
     public virtual void Tick(float deltaSec)
     {
+        TwoTeamsModesEvents(deltaSec);
         _damageEventsTimer += deltaSec;
         if (_damageEventsTimer >= DAMAGE_EVENTS_SEND_RATE && _damageDataDictionary.Count > 0)
         {
@@ -426,6 +427,7 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
                 for (int j = ids.Count - 1; j >= 0; j--)
                 {
                     int affectedPlayerId = ids[j];
+                    if (playerInfoFunctions.GetPlayerGroupId(TargetType.Player, affectedPlayerId) == basketId) continue;
                     if (playersEntityQuery.HasQueryingEntity(TargetType.Player, affectedPlayerId))
                     {
                         int affectedEntityId = playerEntityMap.GetPlayerEntityID(TargetType.Player, affectedPlayerId);
