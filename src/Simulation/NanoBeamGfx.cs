@@ -110,8 +110,8 @@ namespace Simulation
 			} else {
 				// An animated stop that is still running is not killed here. Its object is
 				// deactivated, which fires OnDisable, and that kills the tween.
-				_tween = null;
 				gameObject.SetActive(false);
+				_tween = null;
 			}
         }
 

@@ -259,7 +259,7 @@ namespace Simulation
                 ActivateImpactEffect(HitSelfEffect);
                 ActivateSound(HitSelfEffect, Effects.AudioHitGround);
             }
-            else if (isEnemy)
+            else if (isEnemy || isAlly)
             {
                 // Bases and fusion towers get their own effect whether the target is an ally or
                 // not.
@@ -269,7 +269,7 @@ namespace Simulation
                 }
                 else
                 {
-                    // Enemy hits play no impact sound, unlike self and dust hits.
+                    // Enemy and ally hits play no impact sound, unlike self and dust hits.
                     GameObject effect = isAlly ? HealingEffect : AttackingEffect;
                     ActivateImpactEffect(effect);
                 }

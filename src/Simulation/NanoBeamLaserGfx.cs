@@ -98,8 +98,8 @@ namespace Simulation
             {
                 // Any running tween is killed by OnDisable when the object is deactivated on the
                 // next line.
-                _tween = null;
                 gameObject.SetActive(false);
+                _tween = null;
             }
         }
 
