@@ -74,10 +74,10 @@ class BattleStart
         new GameObject("MainCamera").AddComponent<Camera>().transform.position = new Vector3(0f, 1f, -3f);
         eventManager = new GameObject("Fabric").AddComponent<EventManager>();
         weapon = new GameObject("NanoWeapon").AddComponent<NanoBeamGfxController>();
-        weapon.NormalBeam = Loaded<NanoBeamLaserGfx>("NormalBeam", laser => laser.beam = new GameObject("LaserBeam").transform);
+        weapon.NormalBeam = Loaded<NanoBeamLaserGfx>("NormalBeam", laser => laser.beam = Child("LaserBeam", laser.transform));
         weapon.AttackingBeam = Loaded<NanoBeamGfx>("AttackingBeam", attack =>
         {
-            attack.beam = new GameObject("AttackBeam").transform;
+            attack.beam = Child("AttackBeam", attack.transform);
             attack.beam.gameObject.AddComponent<MeshRenderer>().materials[0].mainTextureScale = new Vector2(1f, 0.5f);
         });
         _impactEffects = new[] { "HealingEffect", "AttackingEffect", "ProtoniumEffect", "DustImpactEffect", "HitSelfEffect", "FusionShieldEffect" }.Select(Effect).ToArray();
@@ -110,6 +110,13 @@ class BattleStart
         setFields(script);
         gameObject.SetActive(true);
         return script;
+    }
+
+    static Transform Child(string name, Transform parent)
+    {
+        Transform child = new GameObject(name).transform;
+        child.parent = parent;
+        return child;
     }
 
     static GameObject Effect(string name)

@@ -18,7 +18,6 @@ namespace Holoville.HOTween
 {
     public enum EaseType
     {
-        Linear,
         EaseOutSine
     }
 

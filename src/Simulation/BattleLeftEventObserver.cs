@@ -1,0 +1,9 @@
+namespace Simulation
+{
+    /// <summary>
+    /// Told when the local player leaves the battle.
+    /// </summary>
+    public class BattleLeftEventObserver
+    {
+    }
+}
