@@ -184,8 +184,13 @@ class BattleStart
                 _cubes.AddCube(Int(a[1]), Int(a[2]));
                 break;
             case "mode":
-                _gameMode = a[1] == "team" ? new TeamGameModeEvents() : a[1] == "ffa" ? new FreeForAllGameModeEvents() : a[1] == "other" ? new OtherGameModeEvents() : (IGameModeEvents)null;
-                if (_gameMode == null) throw new FormatException();
+                _gameMode = a[1] switch
+                {
+                    "team" => new TeamGameModeEvents(),
+                    "ffa" => new FreeForAllGameModeEvents(),
+                    "other" => new OtherGameModeEvents(),
+                    _ => throw new FormatException()
+                };
                 _gameModeObserver.Notify(_gameMode);
                 break;
             case "match":
