@@ -102,6 +102,7 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
     public void OnFrameworkDestroyed()
     {
         UnregisterFromEvents();
+        owGameEvents.onDatabaseClosed -= OnDatabaseClosed;
     }
 
     [Inject]
@@ -173,18 +174,18 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
         {
             if(playerInfoFunctions.PlayerIDExists(TargetType.Player, attackerId))
             {
-                if(!_cpuDamageDataDictionary.ContainsKey(attackerId))
+                if(!_cpuDamageDataDictionary.ContainsKey(myPlayerId))
                 {
-                    _cpuDamageDataDictionary.Add(attackerId, new Dictionary<int, float>());
+                    _cpuDamageDataDictionary.Add(myPlayerId, new Dictionary<int, float>());
                 }
 
-                if(!_cpuDamageDataDictionary[attackerId].ContainsKey(myPlayerId))
+                if(!_cpuDamageDataDictionary[myPlayerId].ContainsKey(attackerId))
                 {
-                    _cpuDamageDataDictionary[attackerId].Add(myPlayerId, 0);
+                    _cpuDamageDataDictionary[myPlayerId].Add(attackerId, 0);
                 }
                 for (int i = 0; i < targetIds.Count; i++)
                 {
-                    _cpuDamageDataDictionary[attackerId][myPlayerId] += (float)cubesLibrary.GetWeaponDamage(targetIds[i].GetData().cubeType);
+                    _cpuDamageDataDictionary[myPlayerId][attackerId] += (float)cubesLibrary.GetWeaponDamage(targetIds[i].GetData().cubeType);
                 }
             }
         });

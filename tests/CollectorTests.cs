@@ -47,7 +47,7 @@ public class CollectorTests
                 "take_damage {\"damage\":-10,\"player\":\"Bot\"}", "take_cpu_damage {\"cpuDamage\":40,\"player\":\"Bot\"}", "frame"
             },
             Events(Ann, Bob, "join 3 2 100 Bot bot", "me 3", "cube 7 40",
-                "health 1 2 -30", "health 1 2 -20", "destroyed 1 2 7 7", "frame 0.5", "frame 0.5",
+                "health 1 2 -30", "health 1 2 -20", "destroyed 2 1 7 7", "frame 0.5", "frame 0.5",
                 "health 1 3 -10", "destroyedme 1 7", "frame 1"));
     }
 

@@ -58,6 +58,10 @@ public class NanoBeamTests
                 "StopSound Play_nano_disruptor_loop on NanoWeapon", "PlaySound Play_nano_laser_loop on NanoWeapon"
             },
             shown.Where(line => line.StartsWith("fabric")).Skip(3).Select(line => line.Substring("fabric ".Length)));
+        // Swapping back to the laser while it still shrinks from a stop keeps it on.
+        Assert.Equal("engine laser on 25 | attack off 0 offset 0.05 scale 0 0 0 | effect DustImpactEffect (0, 0, 10) | flash laser",
+            Play("beam start dust 0 0 10 10", "frame 0.05", "beam update enemy 0 0 10 10", "beam stop", "beam start enemy 0 0 10 10",
+                "beam update dust 0 0 10 10", "frame 0.15").Last());
     }
 
     [Fact]

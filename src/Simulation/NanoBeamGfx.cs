@@ -78,6 +78,11 @@ namespace Simulation
             }
             else
             {
+                if (_tween != null)
+                {
+                    _tween.Kill();
+                    _tween = null;
+                }
                 var transform = this.transform;
                 var localScale = transform.localScale;
                 localScale.z = range * beamScaleFactor;
@@ -188,6 +193,7 @@ namespace Simulation
             if (_tween != null)
             {
                 _tween.Kill();
+                _tween = null;
             }
         }
     }

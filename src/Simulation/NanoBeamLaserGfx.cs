@@ -64,6 +64,11 @@ namespace Simulation
             }
             else
             {
+                if (_tween != null)
+                {
+                    _tween.Kill();
+                    _tween = null;
+                }
                 // The scale is set at once, and the callback runs synchronously inside StartBeam.
                 var transform = this.transform;
                 var localScale = transform.localScale;
@@ -141,6 +146,7 @@ namespace Simulation
             if (_tween != null)
             {
                 _tween.Kill();
+                _tween = null;
             }
         }
     }
