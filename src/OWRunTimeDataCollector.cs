@@ -157,9 +157,9 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
     /// Handlers are registered here, not at injection time, so no events are collected until this
     /// method is called.
     /// </summary>
-    public void SetBattleLeftObserver(Simulation.BattleLeftEventObserver a)
+    public void SetBattleLeftObserver(Simulation.BattleLeftEventObserver observer)
     {
-        battleLeftObserver = a;
+        battleLeftObserver = observer;
         RegisterToEvents();
     }
     protected virtual void RegisterToEvents()
@@ -312,7 +312,7 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
         _damageEventsTimer += deltaSec;
         if (_damageEventsTimer >= DAMAGE_EVENTS_SEND_RATE && _damageDataDictionary.Count > 0)
         {
-            bool idToString;
+            bool isEnemy;
             foreach (KeyValuePair<int, Dictionary<int, float>> pairs in _damageDataDictionary)
             {
                 foreach (KeyValuePair<int, float> damagePairs in pairs.Value)
@@ -320,8 +320,8 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
                     // The inner key decides the direction of the event. If PlayerIDExists accepts
                     // it, the event is "give damage" named by the outer key. Otherwise it is "take
                     // damage" named by the inner key.
-                    idToString = playerInfoFunctions.PlayerIDExists(TargetType.Player, damagePairs.Key);
-                    if (idToString)
+                    isEnemy = playerInfoFunctions.PlayerIDExists(TargetType.Player, damagePairs.Key);
+                    if (isEnemy)
                     {
                         RegisterGameEvent(Wrappers.OWConstants.EVENT_GIVE_DAMAGE,
                             Wrappers.OWConstants.OPEN_BRACKET,
@@ -358,7 +358,7 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
                     if (_cpuDamageDataDictionary.ContainsKey(pairs.Key) && _cpuDamageDataDictionary[pairs.Key].ContainsKey(damagePairs.Key))
                     {
                         float cpuDmg = _cpuDamageDataDictionary[pairs.Key][damagePairs.Key];
-                        if (idToString)
+                        if (isEnemy)
                         {
                             RegisterGameEvent(Wrappers.OWConstants.EVENT_GIVE_CPU_DAMAGE,
                                 Wrappers.OWConstants.OPEN_BRACKET,
@@ -410,11 +410,11 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
         _myBaseEventsTimer += deltaSec;
         _enemyBaseEventsTimer += deltaSec;
 
-        HashSet<int> listBasket;
+        HashSet<int> nearEnemies;
 
         List<int> ids = playerInfoFunctions.GetPlayersIds(TargetType.Player);
-        int basketId = playerInfoFunctions.GetPlayerGroupId(TargetType.Player, playerInfoFunctions.GetPlayersControllerId());
-        ReadOnlyCollection<int> playersFromTeam = playerInfoFunctions.GetPlayersIdsFromGroup(TargetType.Player, basketId);
+        int myTeamId = playerInfoFunctions.GetPlayerGroupId(TargetType.Player, playerInfoFunctions.GetPlayersControllerId());
+        ReadOnlyCollection<int> playersFromTeam = playerInfoFunctions.GetPlayersIdsFromGroup(TargetType.Player, myTeamId);
         for (int k = playersFromTeam.Count - 1; k >= 0; k--)
         {
             int actorPlayerId = playersFromTeam[k];
@@ -428,7 +428,7 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
                 for (int j = ids.Count - 1; j >= 0; j--)
                 {
                     int affectedPlayerId = ids[j];
-                    if (playerInfoFunctions.GetPlayerGroupId(TargetType.Player, affectedPlayerId) == basketId) continue;
+                    if (playerInfoFunctions.GetPlayerGroupId(TargetType.Player, affectedPlayerId) == myTeamId) continue;
                     if (playersEntityQuery.HasQueryingEntity(TargetType.Player, affectedPlayerId))
                     {
                         int affectedEntityId = playerEntityMap.GetPlayerEntityID(TargetType.Player, affectedPlayerId);
@@ -444,12 +444,12 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
                             // The event fires only on the change from nobody near to someone near.
                             // TryGetValue yields null when there is no entry, and the set is
                             // created only in that case. An existing empty set is reused.
-                            if (!_playersNearEnemies.TryGetValue(actorPlayerId, out listBasket) || listBasket.Count == 0)
+                            if (!_playersNearEnemies.TryGetValue(actorPlayerId, out nearEnemies) || nearEnemies.Count == 0)
                             {
-                                if (listBasket == null)
+                                if (nearEnemies == null)
                                 {
-                                    listBasket = new HashSet<int>();
-                                    _playersNearEnemies.Add(actorPlayerId, listBasket);
+                                    nearEnemies = new HashSet<int>();
+                                    _playersNearEnemies.Add(actorPlayerId, nearEnemies);
                                 }
 
                                 RegisterGameEvent(
@@ -470,14 +470,14 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
                                     Wrappers.OWConstants.CLOSE_BRACKET);
                             }
 
-                            if (!listBasket.Contains(affectedPlayerId))
+                            if (!nearEnemies.Contains(affectedPlayerId))
                             {
-                                listBasket.Add(affectedPlayerId);
+                                nearEnemies.Add(affectedPlayerId);
                             }
                         }
-                        else if (_playersNearEnemies.TryGetValue(actorPlayerId, out listBasket))
+                        else if (_playersNearEnemies.TryGetValue(actorPlayerId, out nearEnemies))
                         {
-                            listBasket.Remove(affectedPlayerId);
+                            nearEnemies.Remove(affectedPlayerId);
                         }
                     }
                 }
@@ -492,8 +492,8 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
         {
             // For example, a stored 0.45 plus a deltaSec of 0.06 gives 0.51, which is at least
             // SEND_RATE. The event is sent and the entry is removed.
-            float aux = pair.Value + deltaSec;
-            if (aux >= SEND_RATE)
+            float timeSinceHeal = pair.Value + deltaSec;
+            if (timeSinceHeal >= SEND_RATE)
             {
                 // The branch mirrors HandleHealingCase. An id that PlayerIDExists rejects gets the
                 // "no heal" event, and the other ids get the ally variant.
