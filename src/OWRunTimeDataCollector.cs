@@ -185,7 +185,7 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
                 }
                 for (int i = 0; i < targetIds.Count; i++)
                 {
-                    _cpuDamageDataDictionary[myPlayerId][attackerId] += (float)cubesLibrary.GetWeaponDamage(targetIds[i].GetData().cubeType);
+                    _cpuDamageDataDictionary[myPlayerId][attackerId] += cubesLibrary.GetWeaponDamage(targetIds[i].GetData().cubeType);
                 }
             }
         });
@@ -207,7 +207,7 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
             }
             for (int i = 0; i < targetIds.Count; i++)
             {
-                _cpuDamageDataDictionary[myPlayerId][attackerId] += (float)cubesLibrary.GetWeaponDamage(targetIds[i].GetData().cubeType);
+                _cpuDamageDataDictionary[myPlayerId][attackerId] += cubesLibrary.GetWeaponDamage(targetIds[i].GetData().cubeType);
             }
         });
 
@@ -547,15 +547,13 @@ public class OWRunTimeDataCollector : IInitialize, IWaitForFrameworkDestruction,
     /// </summary>
     void OnGameModeStarted(IGameModeEvents gameMode)
     {
-        if (gameMode is TeamGameModeEvents)
+        if (gameMode is TeamGameModeEvents teamMode)
         {
-            TeamGameModeEvents teamMode = (TeamGameModeEvents)gameMode;
             teamMode.AddOnMatchStartedAction(OnTeamMatchStarted);
             teamMode.AddOnMatchEndedAction(OnTeamMatchEnded);
         }
-        else if (gameMode is FreeForAllGameModeEvents)
+        else if (gameMode is FreeForAllGameModeEvents freeForAllMode)
         {
-            FreeForAllGameModeEvents freeForAllMode = (FreeForAllGameModeEvents)gameMode;
             freeForAllMode.AddOnMatchStartedAction(OnFreeForAllMatchStarted);
         }
     }
