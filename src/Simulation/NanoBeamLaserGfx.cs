@@ -131,11 +131,11 @@ namespace Simulation
             beam.LookAt(_hitPosition, upVector);
         }
 
-        private Sequence StartTween(float from, float time, TweenDelegate.TweenCallback endTweenCallback, TweenDelegate.TweenCallback updateTweenCallback)
+        private Sequence StartTween(float targetLength, float time, TweenDelegate.TweenCallback endTweenCallback, TweenDelegate.TweenCallback updateTweenCallback)
         {
             Sequence tween = new Sequence(new SequenceParms().OnComplete(endTweenCallback).OnUpdate(updateTweenCallback));
             Vector3 localScale = transform.localScale;
-            localScale.z = from;
+            localScale.z = targetLength;
             tween.Append(HOTween.To(transform, time, new TweenParms().Prop("localScale", localScale).Ease(EaseType.EaseOutSine)));
             tween.Play();
             return tween;
