@@ -1,3 +1,4 @@
+using Svelto.IoC;
 using UnityEngine;
 
 namespace Simulation
@@ -9,7 +10,7 @@ namespace Simulation
         public string AudioCubeDestroyed = "Play_white_cube_destroy";
         public string AudioCubeHealed = "Play_white_cube_heal";
 
-        [global::Svelto.IoC.Inject]
+        [Inject]
         internal AudioManager manager                                                                         {   private get;    set;    }
 
         void Start()

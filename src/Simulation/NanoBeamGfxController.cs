@@ -153,11 +153,10 @@ namespace Simulation
         /// </summary>
         internal void StartBeam(Vector3 hitPosition, float range, HitResult hit, Vector3 forward)
         {
-            bool animateStart = true;
             bool attacking = hit.IsEnemy && !hit.IsSelf;
             if (attacking)
             {
-                AttackingBeam.StartBeam(animateStart, range, () =>
+                AttackingBeam.StartBeam(true, range, () =>
                 {
                     SelectImpactEffect(hit.IsEnemy, hit.IsAlly, hit.IsSelf, hit.IsDust, hit.TargetType);
                     UpdateImpactEffect(hitPosition, forward);
@@ -176,7 +175,7 @@ namespace Simulation
             }
             else
             {
-                NormalBeam.StartBeam(animateStart, range, () =>
+                NormalBeam.StartBeam(true, range, () =>
                 {
                     SelectImpactEffect(hit.IsEnemy, hit.IsAlly, hit.IsSelf, hit.IsDust, hit.TargetType);
                     UpdateImpactEffect(hitPosition, forward);

@@ -115,9 +115,8 @@ namespace Simulation
             {
                 var myTransform = transform;
                 _hitPosition = hitPosition;
-                float newScale = range * beamScaleFactor;
                 var localScale = myTransform.localScale;
-                localScale.z = newScale;
+                localScale.z = range * beamScaleFactor;
                 myTransform.localScale = localScale;
                 UpdateFaceCamera();
             }
