@@ -163,28 +163,28 @@ class BattleStart
         return allRead;
     }
 
-    void Execute(string[] a)
+    void Execute(string[] words)
     {
-        switch (a[0])
+        switch (words[0])
         {
             case "join":
-                string kind = a.Length > 5 ? a[5] : "player";
+                string kind = words.Length > 5 ? words[5] : "player";
                 if (kind != "player" && kind != "bot" && kind != "neutral") throw new FormatException();
-                _players.AddPlayer(Int(a[1]), Int(a[2]), kind == "bot", kind == "neutral");
-                _entityDataBase.AddPlayer(Int(a[1]), Int(a[3]));
-                _names.AddPlayerName(Int(a[1]), a[4]);
+                _players.AddPlayer(Int(words[1]), Int(words[2]), kind == "bot", kind == "neutral");
+                _entityDataBase.AddPlayer(Int(words[1]), Int(words[3]));
+                _names.AddPlayerName(Int(words[1]), words[4]);
                 break;
             case "me":
-                _players.SetPlayersControllerId(Int(a[1]));
+                _players.SetPlayersControllerId(Int(words[1]));
                 break;
             case "robot":
-                Robot(Int(a[1])).transform.position = new Vector3(Float(a[2]), Float(a[3]), Float(a[4]));
+                Robot(Int(words[1])).transform.position = new Vector3(Float(words[2]), Float(words[3]), Float(words[4]));
                 break;
             case "cube":
-                _cubes.AddCube(Int(a[1]), Int(a[2]));
+                _cubes.AddCube(Int(words[1]), Int(words[2]));
                 break;
             case "mode":
-                _gameMode = a[1] switch
+                _gameMode = words[1] switch
                 {
                     "team" => new TeamGameModeEvents(),
                     "ffa" => new FreeForAllGameModeEvents(),
@@ -195,37 +195,37 @@ class BattleStart
                 break;
             case "match":
                 if (_gameMode == null) throw new FormatException();
-                if (Word(a[1], "start", "end")) _gameMode.MatchStarted();
+                if (Word(words[1], "start", "end")) _gameMode.MatchStarted();
                 else _gameMode.MatchEnded();
                 break;
             case "health":
-                _entityDataBase.ChangeHealth(Int(a[1]), Int(a[2]), Int(a[3]),
-                    a.Length == 4 ? TargetType.Player : a[4] == "shield" ? TargetType.FusionShield : throw new FormatException());
+                _entityDataBase.ChangeHealth(Int(words[1]), Int(words[2]), Int(words[3]),
+                    words.Length == 4 ? TargetType.Player : words[4] == "shield" ? TargetType.FusionShield : throw new FormatException());
                 break;
             case "destroyed":
-                _damageObserver.EntityDamaged(Int(a[1]), Int(a[2]), Cubes(a, 3), false);
+                _damageObserver.EntityDamaged(Int(words[1]), Int(words[2]), Cubes(words, 3), false);
                 break;
             case "destroyedme":
-                _damageObserver.PlayerDamaged(Int(a[1]), Cubes(a, 2), false);
+                _damageObserver.PlayerDamaged(Int(words[1]), Cubes(words, 2), false);
                 break;
             case "death":
-                _server.PlayerDied(Int(a[1]), Int(a[2]));
+                _server.PlayerDied(Int(words[1]), Int(words[2]));
                 break;
             case "shield":
-                _baseShields.ShieldChanged(Int(a[2]), Word(a[1], "destroyed", "restored"));
+                _baseShields.ShieldChanged(Int(words[2]), Word(words[1], "destroyed", "restored"));
                 break;
             case "left":
-                _leftObserver.Notify(new PlayerBattleData { pid = Int(a[1]) });
+                _leftObserver.Notify(new PlayerBattleData { pid = Int(words[1]) });
                 break;
             case "end":
-                _gameEndObserver.Notify(Word(a[1], "won", "lost"));
+                _gameEndObserver.Notify(Word(words[1], "won", "lost"));
                 break;
             case "close":
                 _database.Close();
                 break;
             case "frame":
-                float seconds = Float(a[1]);
-                int count = a.Length > 2 ? Int(a[2]) : 1;
+                float seconds = Float(words[1]);
+                int count = words.Length > 2 ? Int(words[2]) : 1;
                 for (int i = 0; i < count; i++)
                 {
                     Engine.RunFrame(seconds);
@@ -234,7 +234,7 @@ class BattleStart
                 Console.WriteLine(Shown());
                 break;
             case "beam":
-                Beam(a);
+                Beam(words);
                 Console.WriteLine(Shown());
                 break;
             default:
@@ -242,17 +242,17 @@ class BattleStart
         }
     }
 
-    void Beam(string[] a)
+    void Beam(string[] words)
     {
-        switch (a[1])
+        switch (words[1])
         {
             case "start":
             case "update":
-                HitResult hit = Hit(a[2]);
-                Vector3 point = new Vector3(Float(a[3]), Float(a[4]), Float(a[5]));
+                HitResult hit = Hit(words[2]);
+                Vector3 point = new Vector3(Float(words[3]), Float(words[4]), Float(words[5]));
                 Vector3 forward = point - weapon.transform.position;
-                if (a[1] == "start") weapon.StartBeam(point, Float(a[6]), hit, forward);
-                else weapon.UpdateBeam(point, Float(a[6]), hit, forward);
+                if (words[1] == "start") weapon.StartBeam(point, Float(words[6]), hit, forward);
+                else weapon.UpdateBeam(point, Float(words[6]), hit, forward);
                 break;
             case "stop":
                 weapon.StopBeam();
@@ -295,9 +295,9 @@ class BattleStart
         return _bases.BaseRigidbody(TargetType.Player, _entityMap.GetPlayerEntityID(TargetType.Player, playerId));
     }
 
-    static List<InstantiatedCube> Cubes(string[] a, int first)
+    static List<InstantiatedCube> Cubes(string[] words, int first)
     {
-        return a.Skip(first).Select(cubeType => new InstantiatedCube(Int(cubeType))).ToList();
+        return words.Skip(first).Select(cubeType => new InstantiatedCube(Int(cubeType))).ToList();
     }
 
     /// <summary>
